@@ -233,6 +233,7 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
       if (item != null)
         m_selectedLanguage = item;
     }
+    updatedLanguage(m_selectedLanguage);
 
     translateChecked = reg.getBool(valTranslate);
     splitLongSegments = reg.getBool(nameof(splitLongSegments));
@@ -595,6 +596,17 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
       MessageBox.Show(window, "Nothing to copy", "Copy text",
         MessageBoxButton.OK, MessageBoxImage.Information);
     }
+  }
+
+  /// <summary>Options of a file from this screen's choices.</summary>
+  WhisperOptions makeFileOptions(FileOptionsModel model, bool test)
+  {
+    var options = new WhisperOptions();
+    options.options.language = selectedLanguage?.id;
+    options.options.translate = translateEnabled && translateChecked;
+    options.options.splitLongSegments = splitLongSegments;
+    options.options.prompt = model.prompt;
+    return options;
   }
 
   const string valTranslate = "translateToEnglish";
