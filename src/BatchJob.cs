@@ -10,6 +10,7 @@ using System.Windows;
 using EngineCommon;
 using EngineCommon.Audio;
 using EngineCommon.Progress;
+using Microsoft.Win32;
 using Whisper;
 using Whisper.ViewModels;
 
@@ -109,7 +110,7 @@ internal abstract class BatchJob : IDisposable
     destination?.Dispose();
   }
 
-  readonly Microsoft.Win32.RegistryKey registryKey;
+  readonly RegistryKey registryKey;
   readonly string[] inputs;
   readonly TextDestinationItem format;
   readonly string? outputFolder;
