@@ -37,8 +37,6 @@ public sealed class MainWindowVM : PropertyChangedBase
   /// <summary>0 for Whisper, 1 for Voxtral.</summary>
   public int engineIndex { get; set; }
 
-  public bool loadEnabled { get; private set; } = true;
-
   public void showError(string message, Exception ex)
   {
     MessageBox.Show(window, message + "\n" + ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -61,7 +59,6 @@ public sealed class MainWindowVM : PropertyChangedBase
   {
     string path = modelPath.Trim();
     bool voxtral = engineIndex == 1;
-    setLoadEnabled(false);
     TranscribeEngine engine;
     try
     {
@@ -71,10 +68,6 @@ public sealed class MainWindowVM : PropertyChangedBase
     {
       showError("Unable to load the model", ex);
       return;
-    }
-    finally
-    {
-      setLoadEnabled(true);
     }
     registryKey.setPath(nameof(modelPath), path);
     registryKey.setDword(nameof(engineIndex), engineIndex);
@@ -122,12 +115,6 @@ public sealed class MainWindowVM : PropertyChangedBase
   {
     this.screen = screen;
     NotifyOfPropertyChange(nameof(screen));
-  }
-
-  void setLoadEnabled(bool enabled)
-  {
-    loadEnabled = enabled;
-    NotifyOfPropertyChange(nameof(loadEnabled));
   }
 }
 
