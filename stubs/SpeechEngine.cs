@@ -24,6 +24,8 @@ sealed unsafe class SpeechEngine : iWhisperTranscribe, iVoxtralTranscribe
   public SpeechEngine(string modelPath, Action<TimeSpan, TimeSpan> fileDone)
   {
     factory = WhisperFactory.FromPath(modelPath);
+    // Whisper.net loads the model on first use: load it now, so that a bad model fails here.
+    factory.CreateBuilder();
     this.fileDone = fileDone;
   }
 
