@@ -47,7 +47,7 @@ public sealed class TranscribeOptionsPopup : Window, iOptionsWindow
     {
       if (!int.TryParse(threads.Text, out int count) || count < 0)
         throw new FormatException("Threads must be a whole number, 0 or more.");
-      var options = OptionsModel.load(registryKey);
+      var options = new OptionsModel();
       options.fileOptions.prompt = prompt.Text;
       options.transcribe.threads = count;
       return options;
