@@ -329,9 +329,7 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
       MessageBox.Show(window, message, "Unable to transcribe",
         MessageBoxButton.OK, MessageBoxImage.Warning);
 
-      var win = optionsWindow;
-      if (win != null)
-        win.bringToFront();
+      optionsWindow?.bringToFront();
 
       return;
     }
