@@ -182,7 +182,7 @@ public abstract class TestBaseVM : BackgroundJobVM
 /// <summary>
 /// View model for TestWindow.
 /// </summary>
-public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, Whisper.ViewModels.iOptionsOwner
+public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, iOptionsOwner
 {
   #region Subclasses
 
@@ -214,7 +214,7 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
   {
     transcribe = engine.whisper;
 
-    languageItems = Whisper.ViewModels.LanguageItem.supportedLanguages(transcribe);
+    languageItems = LanguageItem.supportedLanguages(transcribe);
     transcribeSink = new SinkVM(owner, this);
     performanceStats = new PerformanceStatsVM(window.Dispatcher);
     performanceStats.subscribe(engine);
@@ -228,8 +228,7 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
     string? langId = reg.getLanguage();
     if (langId != null)
     {
-      Whisper.ViewModels.LanguageItem?
-        item = languageItems.FirstOrDefault(i => i.id == langId);
+      LanguageItem? item = languageItems.FirstOrDefault(i => i.id == langId);
       if (item != null)
         m_selectedLanguage = item;
     }
@@ -255,10 +254,10 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
   #region Properties
 
   /// <summary>Language selection.</summary>
-  public Whisper.ViewModels.LanguageItem[] languageItems { get; }
+  public LanguageItem[] languageItems { get; }
 
   /// <summary>Selected language.</summary>
-  public Whisper.ViewModels.LanguageItem? selectedLanguage
+  public LanguageItem? selectedLanguage
   {
     get { return m_selectedLanguage; }
     set
@@ -267,7 +266,7 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
       updatedLanguage(value);
     }
   }
-  void updatedLanguage(Whisper.ViewModels.LanguageItem? item)
+  void updatedLanguage(LanguageItem? item)
   {
     bool prev = translateEnabled;
     // Translation into English is offered for every language except English, including when
@@ -609,9 +608,9 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
 
   const string valTranslate = "translateToEnglish";
 
-  Whisper.ViewModels.iOptionsWindow? optionsWindow;
+  iOptionsWindow? optionsWindow;
 
-  void Whisper.ViewModels.iOptionsOwner.optionsClosed()
+  void iOptionsOwner.optionsClosed()
   {
     optionsWindow = null;
     // The main window is reactivated only while this screen's result is still pending.
@@ -622,5 +621,5 @@ public sealed class TranscribeTestVM : TestBaseVM, iTranscribeVM, IDisposable, W
   readonly iWhisperTranscribe transcribe;
 
   readonly TaskCompletionSource<EngineFileOptions?> tcsResult = new();
-  Whisper.ViewModels.LanguageItem? m_selectedLanguage;
+  LanguageItem? m_selectedLanguage;
 }
